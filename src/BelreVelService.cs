@@ -55,6 +55,15 @@ namespace BelreVel
                 gate = this;
                 Config = new BelreVelConfig(true);
                 ShutdownEvent.Reset();
+                lock (KnownBundles)
+                {
+                    KnownBundles.Clear();
+                }
+                lock (ActionLock)
+                {
+                    ActionBundles.Clear();
+                    NewActionCount = 0;
+                }
                 // Every connection's loop holds a pool thread, so the pool must not wait to grow.
                 ThreadPool.SetMinThreads(64, 64);
                 listener = new TcpListener(IPAddress.Any, int.Parse(Config.LocalPort));
@@ -174,17 +183,71 @@ namespace BelreVel
 
             static void handle(GateConnection con, string line, List<string> items)
             {
-                int space = line.IndexOf(' ');
-                string command = space < 0 ? line : line.Substring(0, space);
-                string rest = space < 0 ? "" : line.Substring(space + 1);
-                switch (command)
+                string[] words = line.Split(new char[] { ' ' }, 4);
+                string rest = words.Length > 1 ? line.Substring(words[0].Length + 1) : "";
+                // GET, HEAD, DEL and ACTION carry the sender's clock after the count.
+                long ticks;
+                if (Array.IndexOf(new string[] { "GET", "HEAD", "DEL", "DEL_ECHOLESS", "ACTION" }, words[0]) >= 0 && words.Length > 2 && long.TryParse(words[2], out ticks))
+                    con.RemoteTimeDelta = DateTime.UtcNow.Ticks - ticks;
+                switch (words[0])
                 {
                     case "AUTHFORACTIONS":
                         con.isActionHandler = true;
                         con.Product = rest;
                         break;
                     case "AUTH":
+                    case "RENAMEPRODUCT":
                         con.Product = rest;
+                        break;
+                    case "HS":
+                        con.HighSecurity = true;
+                        break;
+                    case "SETNS":
+                        con.NamespaceList = items;
+                        foreach (string name in items)
+                        {
+                            BundleDictionary dict = null;
+                            lock (KnownBundles)
+                            {
+                                if (KnownBundles.ContainsKey(con.Product) && KnownBundles[con.Product].ContainsKey(name))
+                                    dict = KnownBundles[con.Product][name];
+                            }
+                            if (dict != null)
+                            {
+                                con.putPackages(dict.ToPackageList(con), null);
+                                con.delPackages(dict.ToDeletionsList(con), null);
+                            }
+                        }
+                        break;
+                    case "DELNS":
+                        con.NamespaceList.RemoveAll(items.Contains);
+                        break;
+                    case "PUT":
+                    case "PUT_ECHOLESS":
+                        put(con, items, words[0] == "PUT");
+                        break;
+                    case "GET":
+                        get(con, items);
+                        break;
+                    case "HEAD":
+                        head(con, items);
+                        break;
+                    case "DEL":
+                    case "DEL_ECHOLESS":
+                        del(con, items, words[0] == "DEL");
+                        break;
+                    case "ACTION":
+                        foreach (string item in items)
+                        {
+                            GateBundle stored = find(con, item);
+                            if (stored != null && !stored.deleted)
+                                stored.ScheduleAction(words.Length > 3 ? words[3] : "");
+                        }
+                        dispatch();
+                        break;
+                    case "SET_CONFIG":
+                        if (!con.isRemote)
+                            setConfig(items);
                         break;
                     case "DISCONNECT":
                     case "RECONNECT":
@@ -200,14 +263,246 @@ namespace BelreVel
             }
 
             /// <summary>
-            /// Closes the connection and takes it out of GateConnections.
+            /// The packages that con sent, on the gate's clock; items that don't parse are skipped.
+            /// </summary>
+            static List<GateBundle> bundles(GateConnection con, List<string> items)
+            {
+                List<GateBundle> result = new List<GateBundle>();
+                foreach (string item in items)
+                {
+                    GatePackage package = GatePackage.deserialize(item);
+                    if (package == null)
+                        continue;
+                    package.TimeStamp += con.RemoteTimeDelta;
+                    result.Add(new GateBundle(package, con.Product));
+                }
+                return result;
+            }
+
+            static GateBundle find(GateConnection con, string item)
+            {
+                GatePackage package = GatePackage.deserialize(item);
+                return package == null ? null : KnownBundles.findGateBundle(package, con.Product);
+            }
+
+            static void put(GateConnection con, List<string> items, bool echo)
+            {
+                List<GateBundle> changed = new List<GateBundle>();
+                foreach (GateBundle gb in bundles(con, items))
+                {
+                    GateBundle stored;
+                    lock (KnownBundles)
+                    {
+                        stored = KnownBundles.findGateBundle(gb);
+                        if (KnownBundles.isTooOldVersion(gb))
+                        {
+                            con.putPackages(new List<GatePackage> { stored.ToGatePackage(con) }, null);
+                            continue;
+                        }
+                        if (KnownBundles.isNewerVersion(gb))
+                        {
+                            KnownBundles.addGateBundle(gb);
+                            changed.Add(gb);
+                            stored = gb;
+                        }
+                    }
+                    claim(stored, con);
+                }
+                publish(changed, con, echo, false);
+            }
+
+            static void get(GateConnection con, List<string> items)
+            {
+                List<GatePackage> puts = new List<GatePackage>();
+                List<GatePackage> dels = new List<GatePackage>();
+                foreach (string item in items)
+                {
+                    GateBundle stored = find(con, item);
+                    if (stored != null)
+                        (stored.deleted ? dels : puts).Add(stored.ToGatePackage(con));
+                }
+                con.putPackages(puts, null);
+                con.delPackages(dels, null);
+            }
+
+            static void head(GateConnection con, List<string> items)
+            {
+                List<GatePackage> query = new List<GatePackage>();
+                List<GatePackage> puts = new List<GatePackage>();
+                List<GatePackage> dels = new List<GatePackage>();
+                foreach (GateBundle gb in bundles(con, items))
+                {
+                    GateBundle stored = KnownBundles.findGateBundle(gb);
+                    if (stored == null || KnownBundles.isNewerVersion(gb))
+                        query.Add(gb);
+                    else if (stored.deleted)
+                        dels.Add(stored.ToGatePackage(con));
+                    else if (KnownBundles.isTooOldVersion(gb))
+                        puts.Add(stored.ToGatePackage(con));
+                    else
+                        claim(stored, con);
+                }
+                con.queryPackages(query, null);
+                con.putPackages(puts, null);
+                con.delPackages(dels, null);
+            }
+
+            static void del(GateConnection con, List<string> items, bool echo)
+            {
+                List<GateBundle> deleted = new List<GateBundle>();
+                foreach (GateBundle gb in bundles(con, items))
+                {
+                    lock (KnownBundles)
+                    {
+                        GateBundle stored = KnownBundles.findGateBundle(gb);
+                        if (stored == null || stored.deleted || KnownBundles.isTooOldVersion(gb))
+                            continue;
+                        KnownBundles.delGateBundle(stored);
+                        deleted.Add(stored);
+                    }
+                }
+                publish(deleted, con, echo, true);
+            }
+
+            /// <summary>
+            /// Sends bundles to the subscribers of their product and namespace: every connected
+            /// connection of the product that is remote or lists the namespace, other than the
+            /// sender; with echo, a sender that is not remote too.
+            /// </summary>
+            static void publish(List<GateBundle> changed, GateConnection sender, bool echo, bool deletions)
+            {
+                if (changed.Count == 0)
+                    return;
+                List<GateConnection> all;
+                lock (ActionLock)
+                {
+                    all = new List<GateConnection>(GateConnections);
+                }
+                foreach (GateConnection c in all)
+                {
+                    if (!c.isConnected || (c == sender && (!echo || c.isRemote)))
+                        continue;
+                    List<GatePackage> packages = new List<GatePackage>();
+                    foreach (GateBundle gb in changed)
+                    {
+                        if (c.Product == gb.Product && (c.isRemote || c.NamespaceList.Contains(gb.Namespace)))
+                            packages.Add(gb.ToGatePackage(c));
+                    }
+                    try
+                    {
+                        if (deletions)
+                            c.delPackages(packages, null);
+                        else
+                            c.putPackages(packages, null);
+                    }
+                    catch (DalsanoException)
+                    {
+                        // c was closed meanwhile.
+                    }
+                }
+            }
+
+            /// <summary>
+            /// An action handler that has a bundle becomes its ActionOwner when it has no connected
+            /// one; else it is recorded as knowing the bundle, to take it over later.
+            /// </summary>
+            static void claim(GateBundle gb, GateConnection con)
+            {
+                if (gb == null || !con.isActionHandler)
+                    return;
+                lock (ActionLock)
+                {
+                    if (gb.ActionOwner == null || !gb.ActionOwner.isConnected)
+                    {
+                        gb.ActionOwner = con;
+                    }
+                    else if (!con.knowsPackage(gb.Namespace, gb.Name))
+                    {
+                        if (!con.KnownPackages.ContainsKey(gb.Namespace))
+                            con.KnownPackages.Add(gb.Namespace, new Dictionary<string, GatePackage>());
+                        con.KnownPackages[gb.Namespace].Add(gb.Name, gb);
+                    }
+                }
+                dispatch();
+            }
+
+            /// <summary>
+            /// Sends the pending actions of every bundle whose ActionOwner is connected.
+            /// </summary>
+            static void dispatch()
+            {
+                lock (ActionLock)
+                {
+                    foreach (GateBundle gb in ActionBundles.ToArray())
+                    {
+                        if (gb.ActionLog != null && gb.ActionOwner != null && gb.ActionOwner.isConnected)
+                        {
+                            foreach (GateAction action in gb.ActionLog.ToArray())
+                            {
+                                try
+                                {
+                                    gb.sendAction(action);
+                                }
+                                catch (DalsanoException)
+                                {
+                                    break;
+                                }
+                                NewActionCount--;
+                            }
+                        }
+                        if (gb.ActionLog == null || gb.ActionLog.Count == 0)
+                            ActionBundles.Remove(gb);
+                    }
+                }
+            }
+
+            /// <summary>
+            /// Sets the config fields named by Key=Value items and saves the config.
+            /// </summary>
+            static void setConfig(List<string> items)
+            {
+                foreach (string item in items)
+                {
+                    int eq = item.IndexOf('=');
+                    System.Reflection.FieldInfo field = eq < 0 ? null : typeof(BelreVelConfig).GetField(item.Substring(0, eq));
+                    if (field == null)
+                        continue;
+                    string value = item.Substring(eq + 1);
+                    if (field.FieldType == typeof(string))
+                        field.SetValue(Config, value.Length == 0 ? null : value);
+                    else if (field.FieldType == typeof(bool))
+                        field.SetValue(Config, bool.Parse(value));
+                    else if (field.FieldType == typeof(int))
+                        field.SetValue(Config, int.Parse(value));
+                    else if (field.FieldType == typeof(GateMemoryManagement))
+                        field.SetValue(Config, (GateMemoryManagement)int.Parse(value));
+                }
+                Config.save();
+            }
+
+            /// <summary>
+            /// Closes the connection and takes it out of GateConnections. The bundles it owned go
+            /// to another action handler that knows them or turn offline, and their new state goes
+            /// to their subscribers.
             /// </summary>
             static void dropConnection(GateConnection con)
             {
+                List<GateBundle> owned = new List<GateBundle>();
                 lock (ActionLock)
                 {
                     if (!GateConnections.Remove(con))
                         return;
+                    foreach (Dictionary<string, GatePackage> names in con.KnownPackages.Values)
+                    {
+                        foreach (GatePackage package in names.Values)
+                        {
+                            GateBundle gb = package as GateBundle;
+                            if (gb != null && gb.ActionOwner == con)
+                                owned.Add(gb);
+                        }
+                    }
+                    foreach (GateBundle gb in owned)
+                        gb.dropActionOwner();
                 }
                 try
                 {
@@ -216,6 +511,8 @@ namespace BelreVel
                 catch (Exception)
                 {
                 }
+                publish(owned, con, false, false);
+                dispatch();
             }
 
             static void Housekeeping()

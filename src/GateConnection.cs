@@ -179,6 +179,7 @@ namespace BelreVel {
 			lock( TransactionLock ) {
 				sendString( "HS" );
 				sendEnd();
+				Flush();	// The HS datagram goes out with the IV that the gate still uses
 				_highSecurity = true;
 			}
 		}

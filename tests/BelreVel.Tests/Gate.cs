@@ -117,10 +117,12 @@ namespace BelreVel.Tests
     class Client : IDisposable
     {
         public readonly GateConnection Con;
+        public readonly string Product;
         readonly List<string[]> packets = new List<string[]>();
 
         public Client(int port, string product, bool actions = false, string security = "", int retryMs = 0)
         {
+            Product = product;
             List<string> namespaces = new List<string>();
             Stopwatch watch = Stopwatch.StartNew();
             while (true)
@@ -177,6 +179,21 @@ namespace BelreVel.Tests
                 lock (packets)
                     packets.Remove(found);
             return found;
+        }
+
+        /// <summary>
+        /// SETNS, and a wait until the gate has taken it.
+        /// </summary>
+        public void Subscribe(string ns)
+        {
+            Func<int> subscribed = () =>
+            {
+                lock (BelreVelService.ActionLock)
+                    return BelreVelService.GateConnections.FindAll(c => c.Product == Product && c.NamespaceList.Contains(ns)).Count;
+            };
+            int before = subscribed();
+            Con.setNamespaces(new List<string> { ns }, null);
+            Assert.True(Gate.WaitFor(() => subscribed() > before));
         }
 
         public void Dispose()

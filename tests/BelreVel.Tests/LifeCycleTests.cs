@@ -42,7 +42,8 @@ namespace BelreVel.Tests
             using (var gate = new RunningGate())
             using (var client = new Client(gate.Port, "P"))
             {
-                Assert.True(Gate.WaitFor(() => BelreVelService.GateConnections.Count == 2));
+                // AUTH read: a socket closed with unread data would lose the DISCONNECT.
+                Assert.True(Gate.WaitFor(() => BelreVelService.GateConnections.Count == 2 && BelreVelService.GateConnections[1].Product == "P"));
                 Assert.False(BelreVelService.ShutdownEvent.WaitOne(0));
                 gate.Service.StopNow();
                 Assert.Empty(BelreVelService.GateConnections);

@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace BelreVel.Tests
+{
+    /// <summary>
+    /// The commands a running gate answers, through client GateConnections.
+    /// </summary>
+    public class ProtocolTests
+    {
+        static readonly long Minute = TimeSpan.TicksPerMinute;
+
+        public static GatePackage Pkg(string name, string data = "d", long shift = 0)
+        {
+            GatePackage p = new GatePackage();
+            p.Namespace = "ns";
+            p.Name = name;
+            p.Data = Encoding.ASCII.GetBytes(data);
+            p.TimeStamp += shift;
+            return p;
+        }
+
+        public static List<GatePackage> L(params GatePackage[] packages)
+        {
+            return new List<GatePackage>(packages);
+        }
+
+        public static GatePackage Item(string[] packet)
+        {
+            Assert.NotNull(packet);
+            return GatePackage.deserialize(packet[1]);
+        }
+
+        public static string DataOf(string[] packet)
+        {
+            return Encoding.ASCII.GetString(Item(packet).Data);
+        }
+
+        public static GateBundle Stored(string product, string name)
+        {
+            return BelreVelService.KnownBundles.findGateBundle(Pkg(name), product);
+        }
+
+        [Fact]
+        public void SetnsSendsTheStoredBundlesAndDeletionsOfTheNamespace()
+        {
+            using (var gate = new RunningGate())
+            using (var a = new Client(gate.Port, "P"))
+            using (var b = new Client(gate.Port, "P"))
+            {
+                a.Con.putPackages(L(Pkg("x"), Pkg("y")), null);
+                a.Con.delPackages(L(Pkg("y")), null);
+                Assert.True(Gate.WaitFor(() => Stored("P", "y") != null && Stored("P", "y").Data.Length == 0));
+                b.Subscribe("ns");
+                Assert.Equal("x", Item(b.Expect("PUT")).Name);
+                Assert.Equal("y", Item(b.Expect("DEL")).Name);
+            }
+        }
+
+        [Fact]
+        public void PutReachesSubscribersEchoesOnlyWithPutAndAnswersATooOldOne()
+        {
+            using (var gate = new RunningGate())
+            using (var a = new Client(gate.Port, "P"))
+            using (var b = new Client(gate.Port, "P"))
+            {
+                a.Subscribe("ns");
+                b.Subscribe("ns");
+                a.Con.putPackages(L(Pkg("x", "one")), null);
+                Assert.Equal("one", DataOf(b.Expect("PUT")));
+                Assert.Equal("one", DataOf(a.Expect("PUT")));
+
+                a.Con.putPackagesEcholess(L(Pkg("z")), null);
+                Assert.Equal("z", Item(b.Expect("PUT")).Name);
+                Assert.Null(a.Expect("PUT", 1000));
+
+                a.Con.putPackages(L(Pkg("x", "old", -Minute)), null);
+                Assert.Equal("one", DataOf(a.Expect("PUT")));
+                Assert.Null(b.Expect("PUT", 1000));
+            }
+        }
+
+        [Fact]
+        public void GetReturnsTheStoredPackageWithItsData()
+        {
+            using (var gate = new RunningGate())
+            using (var a = new Client(gate.Port, "P"))
+            using (var b = new Client(gate.Port, "P"))
+            {
+                a.Con.putPackages(L(Pkg("x", "hello")), null);
+                Assert.True(Gate.WaitFor(() => Stored("P", "x") != null));
+                b.Con.queryPackages(L(Pkg("x", "")), null);
+                Assert.Equal("hello", DataOf(b.Expect("PUT")));
+            }
+        }
+
+        [Fact]
+        public void HeadAsksForANewerPackageAndAnswersAnOlderOne()
+        {
+            using (var gate = new RunningGate())
+            using (var a = new Client(gate.Port, "P"))
+            {
+                a.Con.putPackages(L(Pkg("x", "stored"), Pkg("y", "stored")), null);
+                Assert.True(Gate.WaitFor(() => Stored("P", "y") != null));
+                a.Con.headPackages(L(Pkg("x", "", Minute), Pkg("y", "", -Minute)), null);
+                Assert.Equal("x", Item(a.Expect("GET")).Name);
+                Assert.Equal("stored", DataOf(a.Expect("PUT")));
+            }
+        }
+
+        [Fact]
+        public void DelReachesSubscribersAndGetThenAnswersWithDel()
+        {
+            using (var gate = new RunningGate())
+            using (var a = new Client(gate.Port, "P"))
+            using (var b = new Client(gate.Port, "P"))
+            {
+                b.Subscribe("ns");
+                a.Con.putPackages(L(Pkg("x")), null);
+                Assert.NotNull(b.Expect("PUT"));
+                a.Con.delPackages(L(Pkg("x")), null);
+                Assert.Equal("x", Item(b.Expect("DEL")).Name);
+                b.Con.queryPackages(L(Pkg("x")), null);
+                Assert.Equal("x", Item(b.Expect("DEL")).Name);
+            }
+        }
+
+        /// <summary>
+        /// Queues an action that the owner has not got yet, and lets the owner leave.
+        /// </summary>
+        static void Leave(Client owner, GateBundle bundle, string action)
+        {
+            lock (BelreVelService.ActionLock)
+            {
+                bundle.ScheduleAction(action);
+                owner.Con.disconnect();
+                // The gate reads DISCONNECT meanwhile and waits for the lock.
+                Thread.Sleep(300);
+            }
+        }
+
+        [Fact]
+        public void ActionReachesItsOwnerMovesToAHandlerThatKnowsTheBundleAndIsDroppedWithoutOne()
+        {
+            using (var gate = new RunningGate())
+            using (var h1 = new Client(gate.Port, "P", actions: true))
+            using (var h2 = new Client(gate.Port, "P", actions: true))
+            using (var sender = new Client(gate.Port, "P"))
+            {
+                GatePackage x = Pkg("x");
+                h1.Con.putPackages(L(x), null);
+                GateBundle stored = null;
+                Assert.True(Gate.WaitFor(() => (stored = Stored("P", "x")) != null && stored.ActionOwner != null));
+                h2.Con.headPackages(L(x), null);
+                Assert.True(Gate.WaitFor(() => BelreVelService.GateConnections.Exists(c => c != stored.ActionOwner && c.knowsPackage("ns", "x"))));
+
+                sender.Con.sendAction("go", Pkg("x"), null);
+                Assert.EndsWith(" go", h1.Expect("ACTION")[0]);
+
+                Leave(h1, stored, "next");
+                Assert.EndsWith(" next", h2.Expect("ACTION")[0]);
+
+                Leave(h2, stored, "lost");
+                Assert.True(Gate.WaitFor(() => stored.ActionOwner == null));
+                Assert.Equal(0, BelreVelService.NewActionCount);
+                Assert.False(stored.isOnline);
+            }
+        }
+
+        [Fact]
+        public void RenamedProductTakesTheLaterPuts()
+        {
+            using (var gate = new RunningGate())
+            using (var a = new Client(gate.Port, "P"))
+            {
+                a.Con.renameProduct("Q", null);
+                a.Con.putPackages(L(Pkg("x")), null);
+                Assert.True(Gate.WaitFor(() => Stored("Q", "x") != null));
+                Assert.Null(Stored("P", "x"));
+            }
+        }
+
+        [Fact]
+        public void SetConfigIsSavedAndAppliedAtOnce()
+        {
+            using (var gate = new RunningGate())
+            using (var a = new Client(gate.Port, "P"))
+            {
+                BelreVelConfig wanted = new BelreVelConfig();
+                wanted.LocalPort = gate.Port.ToString();
+                wanted.GateName = "Renamed";
+                wanted.MemoryFlushInterval = 7;
+                wanted.acceptRemoteIncoming = false;
+                wanted.MemoryManagement = GateMemoryManagement.Persistent;
+                a.Con.setConfig(wanted, null);
+                Assert.True(Gate.WaitFor(() => new BelreVelConfig(false).GateName == "Renamed"));
+                BelreVelConfig saved = new BelreVelConfig(false);
+                Assert.Equal(7, saved.MemoryFlushInterval);
+                Assert.False(saved.acceptRemoteIncoming);
+                Assert.Equal(GateMemoryManagement.Persistent, saved.MemoryManagement);
+                Assert.Null(saved.RemoteHost);
+                Assert.Equal(7, BelreVelService.Config.MemoryFlushInterval);
+            }
+        }
+
+        [Fact]
+        public void EncryptedHighSecurityConnectionKeepsItsDatagramsReadable()
+        {
+            using (var gate = new RunningGate(c => c.LocalSecurity = "gate-secret"))
+            using (var a = new Client(gate.Port, "P", security: "gate-secret"))
+            {
+                a.Con.HighSecurity = true;
+                a.Subscribe("ns");
+                for (int i = 0; i < 3; i++)
+                {
+                    a.Con.putPackages(L(Pkg("x" + i, "data" + i)), null);
+                    Assert.Equal("data" + i, DataOf(a.Expect("PUT")));
+                }
+            }
+        }
+    }
+}

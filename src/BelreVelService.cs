@@ -30,6 +30,10 @@ namespace BelreVel
             public static int ActionsPerSecondCounter;
             public static BelreVelConfig Config;
             static TcpListener listener;
+            /// <summary>
+            /// The outgoing link to the remote gate, by product.
+            /// </summary>
+            static Dictionary<string, GateConnection> RemoteLinks = new Dictionary<string, GateConnection>();
             static BelreVelService gate;
 
             public BelreVelService()
@@ -64,8 +68,6 @@ namespace BelreVel
                     ActionBundles.Clear();
                     NewActionCount = 0;
                 }
-                // Every connection's loop holds a pool thread, so the pool must not wait to grow.
-                ThreadPool.SetMinThreads(64, 64);
                 listener = new TcpListener(IPAddress.Any, int.Parse(Config.LocalPort));
                 listener.Start();
                 lock (ActionLock)
@@ -114,9 +116,23 @@ namespace BelreVel
                 }
             }
 
+            /// <summary>
+            /// The receivers run on a thread of their own each, so that the thread pool that
+            /// starts them stays free.
+            /// </summary>
             static void AcceptLoop(GateConnection entry)
             {
-                TcpListener l = listener;
+                new Thread(accept) { IsBackground = true }.Start(listener);
+            }
+
+            static void ReceiveLoop(GateConnection con)
+            {
+                new Thread(receive) { IsBackground = true }.Start(con);
+            }
+
+            static void accept(object state)
+            {
+                TcpListener l = (TcpListener)state;
                 while (!ShutdownEvent.WaitOne(0))
                 {
                     TcpClient tcp;
@@ -144,8 +160,9 @@ namespace BelreVel
                 }
             }
 
-            static void ReceiveLoop(GateConnection con)
+            static void receive(object state)
             {
+                GateConnection con = (GateConnection)state;
                 // The connection is listed once it is connected and set up.
                 for (int i = 0; !isListed(con); i++)
                 {
@@ -248,6 +265,19 @@ namespace BelreVel
                     case "SET_CONFIG":
                         if (!con.isRemote)
                             setConfig(items);
+                        break;
+                    case "INIT_REMOTE":
+                        if (Config.acceptRemoteIncoming)
+                        {
+                            con.isRemote = true;
+                            remoteStatus(con.Product, BelreVelConnectionState.RemoteEstablished);
+                            syncRemote(con);
+                        }
+                        else
+                        {
+                            con.disconnect();
+                            dropConnection(con);
+                        }
                         break;
                     case "DISCONNECT":
                     case "RECONNECT":
@@ -513,12 +543,113 @@ namespace BelreVel
                 }
                 publish(owned, con, false, false);
                 dispatch();
+                if (con.isRemote)
+                    remoteStatus(con.Product, BelreVelConnectionState.RemoteClosed);
+            }
+
+            /// <summary>
+            /// Tells the product's local connections about its remote link.
+            /// </summary>
+            static void remoteStatus(string product, BelreVelConnectionState status)
+            {
+                List<GateConnection> all;
+                lock (ActionLock)
+                {
+                    all = GateConnections.FindAll(c => c.isConnected && !c.isRemote && c.Product == product);
+                }
+                foreach (GateConnection c in all)
+                {
+                    try
+                    {
+                        c.putRemoteStatus(status, null);
+                    }
+                    catch (DalsanoException)
+                    {
+                    }
+                }
+            }
+
+            /// <summary>
+            /// Offers a remote link every bundle of its product.
+            /// </summary>
+            static void syncRemote(GateConnection link)
+            {
+                List<GatePackage> heads = new List<GatePackage>();
+                List<GatePackage> dels = new List<GatePackage>();
+                lock (KnownBundles)
+                {
+                    if (KnownBundles.ContainsKey(link.Product))
+                    {
+                        foreach (BundleDictionary dict in KnownBundles[link.Product].Values)
+                        {
+                            heads.AddRange(dict.ToPackageList(link));
+                            dels.AddRange(dict.ToDeletionsList(link));
+                        }
+                    }
+                }
+                link.headPackages(heads, null);
+                link.delPackages(dels, null);
+            }
+
+            /// <summary>
+            /// Opens a link to RemoteHost for each product that has a local connection and no
+            /// established link; a failed one is tried again on the next pass.
+            /// </summary>
+            static void openRemoteLinks()
+            {
+                if (string.IsNullOrEmpty(Config.RemoteHost))
+                    return;
+                List<string> products = new List<string>();
+                lock (ActionLock)
+                {
+                    foreach (GateConnection c in GateConnections)
+                    {
+                        GateConnection link;
+                        if (c.isConnected && !c.isRemote && c.Product != "" && !products.Contains(c.Product)
+                            && !(RemoteLinks.TryGetValue(c.Product, out link) && link.isConnected && GateConnections.Contains(link)))
+                            products.Add(c.Product);
+                    }
+                }
+                foreach (string product in products)
+                {
+                    GateConnection link;
+                    try
+                    {
+                        IPAddress address = Array.Find(Dns.GetHostAddresses(Config.RemoteHost), a => a.AddressFamily == AddressFamily.InterNetwork);
+                        link = new GateConnection(new IPEndPoint(address, int.Parse(Config.RemotePort)), ReceiveLoop, product, true, Config.RemoteSecurity);
+                        link.Product = product;
+                        link.isRemote = true;
+                        link.initRemote();
+                    }
+                    catch (Exception)
+                    {
+                        continue;
+                    }
+                    lock (ActionLock)
+                    {
+                        GateConnections.Add(link);
+                        RemoteLinks[product] = link;
+                    }
+                    remoteStatus(product, BelreVelConnectionState.RemoteEstablished);
+                    syncRemote(link);
+                }
             }
 
             static void Housekeeping()
             {
                 while (!ShutdownEvent.WaitOne(1000))
                 {
+                    try
+                    {
+                        dispatch();
+                        openRemoteLinks();
+                    }
+                    catch (Exception e)
+                    {
+                        // A connection closed during the pass; the next pass goes on.
+                        if (Program.DebugMode)
+                            Console.WriteLine("Housekeeping: " + e.Message);
+                    }
                 }
             }
 

@@ -20,7 +20,7 @@ namespace BelreVel.Tests
     {
         public static readonly string ConfigFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "HdgProxy");
         public static readonly string ConfigPath = Path.Combine(ConfigFolder, "proxy_config.bin");
-        public static readonly string Exe = typeof(BelreVelService).Assembly.Location;
+        public static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BelreVel.exe");
 
         public static string RepoRoot
         {
@@ -103,6 +103,9 @@ namespace BelreVel.Tests
         {
             Port = Gate.Configure(set);
             Service.Main();
+            // The config the gate had before saves itself when finalized: that happens now.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
         }
 
         public void Dispose()
@@ -142,6 +145,11 @@ namespace BelreVel.Tests
         }
 
         void Receive(GateConnection con)
+        {
+            new Thread(() => ReadAll(con)) { IsBackground = true }.Start();
+        }
+
+        void ReadAll(GateConnection con)
         {
             while (true)
             {

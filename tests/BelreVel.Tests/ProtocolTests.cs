@@ -196,8 +196,11 @@ namespace BelreVel.Tests
                 wanted.acceptRemoteIncoming = false;
                 wanted.MemoryManagement = GateMemoryManagement.Persistent;
                 a.Con.setConfig(wanted, null);
-                Assert.True(Gate.WaitFor(() => new BelreVelConfig(false).GateName == "Renamed"));
+                // Handled in order: once subscribed, the config is saved (a read while it is written
+                // would move the file aside).
+                a.Subscribe("ns");
                 BelreVelConfig saved = new BelreVelConfig(false);
+                Assert.Equal("Renamed", saved.GateName);
                 Assert.Equal(7, saved.MemoryFlushInterval);
                 Assert.False(saved.acceptRemoteIncoming);
                 Assert.Equal(GateMemoryManagement.Persistent, saved.MemoryManagement);

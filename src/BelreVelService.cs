@@ -7,6 +7,8 @@ using System;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.IO;
+using System.IO.Compression;
 
 namespace BelreVel
 {
@@ -28,6 +30,9 @@ namespace BelreVel
             public static List<GateBundle> ActionBundles = new List<GateBundle>();
             public static int NewActionCount;
             public static int ActionsPerSecondCounter;
+            static int IncomingPackagesPerSecondCounter;
+            static int OutgoingPackagesPerSecondCounter;
+            static int IncomingHeadsPerSecondCounter;
             public static BelreVelConfig Config;
             static TcpListener listener;
             /// <summary>
@@ -67,7 +72,10 @@ namespace BelreVel
                 {
                     ActionBundles.Clear();
                     NewActionCount = 0;
+                    ActionsPerSecondCounter = IncomingPackagesPerSecondCounter = OutgoingPackagesPerSecondCounter = IncomingHeadsPerSecondCounter = 0;
                 }
+                if (Config.MemoryManagement == GateMemoryManagement.Persistent)
+                    loadMemory();
                 listener = new TcpListener(IPAddress.Any, int.Parse(Config.LocalPort));
                 listener.Start();
                 lock (ActionLock)
@@ -80,6 +88,8 @@ namespace BelreVel
             public void StopNow()
             {
                 ShutdownEvent.Set();
+                if (Config.MemoryManagement == GateMemoryManagement.Persistent)
+                    saveMemory();
                 List<GateConnection> all;
                 lock (ActionLock)
                 {
@@ -206,6 +216,8 @@ namespace BelreVel
                 long ticks;
                 if (Array.IndexOf(new string[] { "GET", "HEAD", "DEL", "DEL_ECHOLESS", "ACTION" }, words[0]) >= 0 && words.Length > 2 && long.TryParse(words[2], out ticks))
                     con.RemoteTimeDelta = DateTime.UtcNow.Ticks - ticks;
+                if (Program.DebugMode)
+                    Console.WriteLine("[{0}] {1}", con.ID, line);
                 switch (words[0])
                 {
                     case "AUTHFORACTIONS":
@@ -231,8 +243,8 @@ namespace BelreVel
                             }
                             if (dict != null)
                             {
-                                con.putPackages(dict.ToPackageList(con), null);
-                                con.delPackages(dict.ToDeletionsList(con), null);
+                                send(con, dict.ToPackageList(con), false);
+                                send(con, dict.ToDeletionsList(con), true);
                             }
                         }
                         break;
@@ -318,7 +330,9 @@ namespace BelreVel
             static void put(GateConnection con, List<string> items, bool echo)
             {
                 List<GateBundle> changed = new List<GateBundle>();
-                foreach (GateBundle gb in bundles(con, items))
+                List<GateBundle> received = bundles(con, items);
+                Interlocked.Add(ref IncomingPackagesPerSecondCounter, received.Count);
+                foreach (GateBundle gb in received)
                 {
                     GateBundle stored;
                     lock (KnownBundles)
@@ -326,7 +340,7 @@ namespace BelreVel
                         stored = KnownBundles.findGateBundle(gb);
                         if (KnownBundles.isTooOldVersion(gb))
                         {
-                            con.putPackages(new List<GatePackage> { stored.ToGatePackage(con) }, null);
+                            send(con, new List<GatePackage> { stored.ToGatePackage(con) }, false);
                             continue;
                         }
                         if (KnownBundles.isNewerVersion(gb))
@@ -351,8 +365,8 @@ namespace BelreVel
                     if (stored != null)
                         (stored.deleted ? dels : puts).Add(stored.ToGatePackage(con));
                 }
-                con.putPackages(puts, null);
-                con.delPackages(dels, null);
+                send(con, puts, false);
+                send(con, dels, true);
             }
 
             static void head(GateConnection con, List<string> items)
@@ -360,7 +374,9 @@ namespace BelreVel
                 List<GatePackage> query = new List<GatePackage>();
                 List<GatePackage> puts = new List<GatePackage>();
                 List<GatePackage> dels = new List<GatePackage>();
-                foreach (GateBundle gb in bundles(con, items))
+                List<GateBundle> received = bundles(con, items);
+                Interlocked.Add(ref IncomingHeadsPerSecondCounter, received.Count);
+                foreach (GateBundle gb in received)
                 {
                     GateBundle stored = KnownBundles.findGateBundle(gb);
                     if (stored == null || KnownBundles.isNewerVersion(gb))
@@ -373,8 +389,8 @@ namespace BelreVel
                         claim(stored, con);
                 }
                 con.queryPackages(query, null);
-                con.putPackages(puts, null);
-                con.delPackages(dels, null);
+                send(con, puts, false);
+                send(con, dels, true);
             }
 
             static void del(GateConnection con, List<string> items, bool echo)
@@ -392,6 +408,18 @@ namespace BelreVel
                     }
                 }
                 publish(deleted, con, echo, true);
+            }
+
+            /// <summary>
+            /// Sends packages to c, as PUT or as DEL, and counts them.
+            /// </summary>
+            static void send(GateConnection c, List<GatePackage> packages, bool deletions)
+            {
+                Interlocked.Add(ref OutgoingPackagesPerSecondCounter, packages.Count);
+                if (deletions)
+                    c.delPackages(packages, null);
+                else
+                    c.putPackages(packages, null);
             }
 
             /// <summary>
@@ -420,10 +448,7 @@ namespace BelreVel
                     }
                     try
                     {
-                        if (deletions)
-                            c.delPackages(packages, null);
-                        else
-                            c.putPackages(packages, null);
+                        send(c, packages, deletions);
                     }
                     catch (DalsanoException)
                     {
@@ -588,7 +613,7 @@ namespace BelreVel
                     }
                 }
                 link.headPackages(heads, null);
-                link.delPackages(dels, null);
+                send(link, dels, true);
             }
 
             /// <summary>
@@ -637,18 +662,118 @@ namespace BelreVel
 
             static void Housekeeping()
             {
+                int seconds = 0;
                 while (!ShutdownEvent.WaitOne(1000))
                 {
                     try
                     {
                         dispatch();
                         openRemoteLinks();
+                        Statistics.Summary summary = summarize();
+                        if (Program.DebugMode)
+                            Console.WriteLine(string.Join(" ", Array.ConvertAll(typeof(Statistics.Summary).GetFields(), f => f.Name + "=" + f.GetValue(summary))));
+                        if (Config.MemoryManagement == GateMemoryManagement.Persistent && ++seconds >= Config.MemoryFlushInterval)
+                        {
+                            seconds = 0;
+                            saveMemory();
+                        }
                     }
                     catch (Exception e)
                     {
                         // A connection closed during the pass; the next pass goes on.
                         if (Program.DebugMode)
                             Console.WriteLine("Housekeeping: " + e.Message);
+                    }
+                }
+            }
+
+            /// <summary>
+            /// This second's figures; the per-second counters start again at 0.
+            /// </summary>
+            static Statistics.Summary summarize()
+            {
+                Statistics.Summary summary = new Statistics.Summary();
+                lock (ActionLock)
+                {
+                    foreach (GateConnection c in GateConnections)
+                    {
+                        if (!c.isConnected)
+                            continue;
+                        if (RemoteLinks.ContainsValue(c))
+                            summary.ConnectionsOut++;
+                        else
+                            summary.ConnectionsIn++;
+                    }
+                }
+                lock (KnownBundles)
+                {
+                    summary.Products = (short)KnownBundles.Count;
+                    foreach (NamespaceDictionary namespaces in KnownBundles.Values)
+                    {
+                        summary.Namespaces += namespaces.Count;
+                        foreach (BundleDictionary names in namespaces.Values)
+                            summary.Packages += names.Count;
+                    }
+                }
+                summary.TotalMemory = GC.GetTotalMemory(false);
+                summary.IncomingPackagesPerSecond = Interlocked.Exchange(ref IncomingPackagesPerSecondCounter, 0);
+                summary.OutgoingPackagesPerSecond = Interlocked.Exchange(ref OutgoingPackagesPerSecondCounter, 0);
+                summary.ActionsPerSecond = Interlocked.Exchange(ref ActionsPerSecondCounter, 0);
+                summary.IncomingHeadsPerSecond = Interlocked.Exchange(ref IncomingHeadsPerSecondCounter, 0);
+                summary.ConsoleMode = Program.ConsoleMode;
+                return summary;
+            }
+
+            /// <summary>
+            /// proxy_memory.bin, beside proxy_config.bin.
+            /// </summary>
+            static string MemoryPath
+            {
+                get { return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\HdgProxy\\proxy_memory.bin"; }
+            }
+
+            /// <summary>
+            /// Writes the store, gzipped: the count, then per bundle its Product, whether it is
+            /// deleted, and the package serialized with its data.
+            /// </summary>
+            static void saveMemory()
+            {
+                lock (KnownBundles)
+                {
+                    List<GateBundle> all = new List<GateBundle>();
+                    foreach (NamespaceDictionary namespaces in KnownBundles.Values)
+                        foreach (BundleDictionary names in namespaces.Values)
+                            all.AddRange(names.Values);
+                    using (BinaryWriter writer = new BinaryWriter(new GZipStream(new FileStream(MemoryPath, FileMode.Create, FileAccess.Write), CompressionMode.Compress)))
+                    {
+                        writer.Write(all.Count);
+                        foreach (GateBundle gb in all)
+                        {
+                            writer.Write(gb.Product);
+                            writer.Write(gb.deleted);
+                            writer.Write(gb.serialize());
+                            gb.clearSerialCache();
+                        }
+                    }
+                }
+            }
+
+            static void loadMemory()
+            {
+                if (!File.Exists(MemoryPath))
+                    return;
+                using (BinaryReader reader = new BinaryReader(new GZipStream(new FileStream(MemoryPath, FileMode.Open, FileAccess.Read), CompressionMode.Decompress)))
+                {
+                    for (int n = reader.ReadInt32(); n > 0; n--)
+                    {
+                        string product = reader.ReadString();
+                        bool deleted = reader.ReadBoolean();
+                        GatePackage package = GatePackage.deserialize(reader.ReadString());
+                        if (package == null)
+                            continue;
+                        GateBundle gb = new GateBundle(package, product);
+                        gb.deleted = deleted;
+                        KnownBundles.addGateBundle(gb);
                     }
                 }
             }

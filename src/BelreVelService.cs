@@ -187,8 +187,9 @@ namespace BelreVel
                         if (con.Read(ref data) == 0)
                             continue;
                     }
-                    catch (DalsanoException)
+                    catch (Exception)
                     {
+                        // Lost, or a datagram that does not decrypt.
                         dropConnection(con);
                         return;
                     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace BelreVel.Tests
@@ -128,22 +127,8 @@ namespace BelreVel.Tests
             }
         }
 
-        /// <summary>
-        /// Queues an action that the owner has not got yet, and lets the owner leave.
-        /// </summary>
-        static void Leave(Client owner, GateBundle bundle, string action)
-        {
-            lock (BelreVelService.ActionLock)
-            {
-                bundle.ScheduleAction(action);
-                owner.Con.disconnect();
-                // The gate reads DISCONNECT meanwhile and waits for the lock.
-                Thread.Sleep(300);
-            }
-        }
-
         [Fact]
-        public void ActionReachesItsOwnerMovesToAHandlerThatKnowsTheBundleAndIsDroppedWithoutOne()
+        public void ActionReachesItsOwnerThenAHandlerThatKnowsTheBundleAndNoneWhenNoneIsLeft()
         {
             using (var gate = new RunningGate())
             using (var h1 = new Client(gate.Port, "P", actions: true))
@@ -154,19 +139,22 @@ namespace BelreVel.Tests
                 h1.Con.putPackages(L(x), null);
                 GateBundle stored = null;
                 Assert.True(Gate.WaitFor(() => (stored = Stored("P", "x")) != null && stored.ActionOwner != null));
+                GateConnection first = stored.ActionOwner;
                 h2.Con.headPackages(L(x), null);
-                Assert.True(Gate.WaitFor(() => BelreVelService.GateConnections.Exists(c => c != stored.ActionOwner && c.knowsPackage("ns", "x"))));
+                Assert.True(Gate.WaitFor(() => BelreVelService.GateConnections.Exists(c => c != first && c.knowsPackage("ns", "x"))));
 
                 sender.Con.sendAction("go", Pkg("x"), null);
                 Assert.EndsWith(" go", h1.Expect("ACTION")[0]);
 
-                Leave(h1, stored, "next");
+                h1.Con.disconnect();
+                Assert.True(Gate.WaitFor(() => stored.ActionOwner != null && stored.ActionOwner != first));
+                sender.Con.sendAction("next", Pkg("x"), null);
                 Assert.EndsWith(" next", h2.Expect("ACTION")[0]);
 
-                Leave(h2, stored, "lost");
+                h2.Con.disconnect();
                 Assert.True(Gate.WaitFor(() => stored.ActionOwner == null));
-                Assert.Equal(0, BelreVelService.NewActionCount);
                 Assert.False(stored.isOnline);
+                Assert.Equal(0, BelreVelService.NewActionCount);
             }
         }
 

@@ -270,7 +270,8 @@ namespace BelreVel
                         foreach (string item in items)
                         {
                             GateBundle stored = find(con, item);
-                            if (stored != null && !stored.deleted)
+                            // An action over a link is not queued for that same link: it would only go back.
+                            if (stored != null && !stored.deleted && !(con.isRemote && stored.ActionOwner == con))
                                 stored.ScheduleAction(words.Length > 3 ? words[3] : "");
                         }
                         dispatch();

@@ -90,5 +90,27 @@ namespace BelreVel.Tests
                 }
             }
         }
+
+        [Fact]
+        public void AnActionOverALinkIsNotSentBackOverThatLink()
+        {
+            using (var gate = new RunningGate())
+            using (var handler = new Client(gate.Port, "P", actions: true))
+            using (var link = new Client(gate.Port, "P", actions: true))
+            {
+                link.Con.initRemote();
+                handler.Con.putPackages(ProtocolTests.L(ProtocolTests.Pkg("x")), null);
+                GateBundle stored = null;
+                Assert.True(Gate.WaitFor(() => (stored = ProtocolTests.Stored("P", "x")) != null && stored.ActionOwner != null));
+                GateConnection first = stored.ActionOwner;
+                link.Con.headPackages(ProtocolTests.L(ProtocolTests.Pkg("x")), null);
+                Assert.True(Gate.WaitFor(() => BelreVelService.GateConnections.Exists(c => c.isRemote && c.knowsPackage("ns", "x"))));
+
+                handler.Con.disconnect();
+                Assert.True(Gate.WaitFor(() => stored.ActionOwner != null && stored.ActionOwner != first && stored.ActionOwner.isRemote));
+                link.Con.sendAction("go", ProtocolTests.Pkg("x"), null);
+                Assert.Null(link.Expect("ACTION", 1000));
+            }
+        }
     }
 }

@@ -70,18 +70,26 @@ namespace BelreVel
 
         /// <summary>
         /// Runs on the finalizer thread at a time the GC picks, so DateClosed is stamped and saved
-        /// only then; save exceptions here are not caught.
+        /// only then; a save that fails here is dropped, as an exception would end the process.
         /// </summary>
         ~BelreVelConfig()
         {
             this.DateClosed = DateTime.Now;
             if (this.allowDirectWriteAccess == true)
-                save();
+            {
+                try
+                {
+                    save();
+                }
+                catch (Exception)
+                {
+                }
+            }
         }
 
         /// <summary>
-        /// Any read failure, including a missing file, is swallowed and the defaults stay; with
-        /// write access the result is saved either way.
+        /// A missing or damaged file leaves the defaults, which write access then saves; a file that
+        /// is there but cannot be opened throws and is not written.
         /// </summary>
         public void init(string path)
         {
@@ -99,7 +107,7 @@ namespace BelreVel
             try
             {
                 // Opened before the serializer is used, so a missing file is caught by the outer
-                // empty catch.
+                // catch.
                 FileStream myFileStream = new FileStream(myPath, FileMode.Open, FileAccess.Read);
                 GZipStream myGZipStream = new GZipStream(myFileStream, CompressionMode.Decompress);
                 // Holds defaults if deserialization throws, though that path always throws.
@@ -165,12 +173,18 @@ namespace BelreVel
 
                 this.DateOpened = DateTime.Now;
             }
-            catch
+            catch (Exception e)
             {
+                if (!(e is DalsanoException) && File.Exists(myPath))
+                {
+                    // Without a path no save, here or at finalization, writes over the file.
+                    myPath = null;
+                    throw new DalsanoException("Couldn't read config: " + e.Message, e);
+                }
             }
             finally
             {
-                // Runs even after a failed read, writing the defaults back to disk.
+                // Runs even after a missing or damaged file, writing the defaults back to disk.
                 if (this.allowDirectWriteAccess == true)
                 {
                     save();

@@ -23,6 +23,7 @@ namespace BelreVel {
 			set {
 				if (value == null) {	// Close the TcpClient
 					lock (TransactionLock) {
+						if (_Client == null) return;	// Already closed
 						if (isConnected) Flush();
 						try {
 							_Client.Client.Close();
@@ -250,6 +251,7 @@ namespace BelreVel {
 			lock( TransactionLock ) {
 				try {
 					if( !this.GetStream().DataAvailable ) {
+						if( Client.Client.Poll( 0, SelectMode.SelectRead ) && Client.Available == 0 ) throw new DalsanoException( "Closed by the peer." );
 						Flush();				// Auto-flush
 						if( isRemote ) IdleCount++;
 						if( isRemote && IdleCount > IdleCountMax ) {
@@ -281,7 +283,7 @@ namespace BelreVel {
 						if( DgSize == 0 ) {
 							while( true ) {
 								int DSconv = GetStream().Read( dBuff, 0, 1 );
-								if( DSconv == 0 ) System.Threading.Thread.Sleep(ReadSleepTime);
+								if( DSconv == 0 ) throw new DalsanoException( "Closed by the peer." );
 								else if( dBuff[0] == 0 ) break;
 								else DgSizeString += Encoding.ASCII.GetString( dBuff );
 							}
@@ -291,6 +293,7 @@ namespace BelreVel {
 
 						// Read data
 						int NumBytesRead = GetStream().Read( sBuff, 0, (int)Math.Min( (DgSize - maStrm.Length), Client.ReceiveBufferSize ) );
+						if( NumBytesRead == 0 ) throw new DalsanoException( "Closed by the peer." );
 						maStrm.Write( sBuff, 0, NumBytesRead );
 					}
 
@@ -298,6 +301,7 @@ namespace BelreVel {
 					int ZcountB = 2;
 					while( ZcountB > 0 ) {
 						if( !GetStream().DataAvailable ) {
+							if( Client.Client.Poll( 0, SelectMode.SelectRead ) && Client.Available == 0 ) throw new DalsanoException( "Closed by the peer." );
 							System.Threading.Thread.Sleep( ReadSleepTime );
 							continue;
 						}
@@ -325,11 +329,13 @@ namespace BelreVel {
 					// Now, process data
 					byte[] CSBuffer = new byte[DgSize];
 					int NumBytesRead;
-					while( (NumBytesRead = CStream.Read(CSBuffer, 0, (int)DgSize - NetworkData.Length)) > 0) {
-						NetworkData += Encoding.ASCII.GetString( CSBuffer, 0, NumBytesRead );
+					string Datagram = "";	// This datagram's text: it extends NetworkData and seeds the IV
+					while( (NumBytesRead = CStream.Read(CSBuffer, 0, (int)DgSize - Datagram.Length)) > 0) {
+						Datagram += Encoding.ASCII.GetString( CSBuffer, 0, NumBytesRead );
 					}
+					NetworkData += Datagram;
 
-					if( !_isClient ) modifyIV( NetworkData, ref cryptoIV );
+					if( !_isClient ) modifyIV( Datagram, ref cryptoIV );
 				}
 			}
 

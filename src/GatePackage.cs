@@ -198,9 +198,10 @@ namespace BelreVel
         /// </summary>
         public GatePackage(GatePackage gp)
         {
-            // The bytes go into a new array so the copy does not share its buffer with gp.
+            // The bytes and their hash go into new arrays so the copy does not share its buffers with gp.
             _data = new byte[gp._data.Length];
             gp._data.CopyTo(_data, 0);
+            MD5 = (byte[])gp.MD5.Clone();
             Name = gp.Name;
             Namespace = gp.Namespace;
             isLocal = gp.isLocal;
@@ -352,18 +353,24 @@ namespace BelreVel
         /// <param name="eString">Der zu dekodierende String</param>
         public static void unescapeString(string[] eChars, ref string eString)
         {
-            // The caller's array is reversed in place and stays reversed after the call. Working
-            // from the highest number down replaces \12 before \1 could consume its prefix.
+            // A reversed copy of the caller's array is worked from the highest number down, so \12
+            // is replaced before \1 could consume its prefix.
+            eChars = (string[])eChars.Clone();
             Array.Reverse(eChars);
-            int i = eChars.Length;
-            foreach (string chr in eChars)
+            // A doubled backslash is a literal one: the text between two of them is resolved on its
+            // own, so a literal backslash followed by a digit is not read as a numbered escape.
+            string[] parts = eString.Split(new string[] { "\\\\" }, StringSplitOptions.None);
+            for (int p = 0; p < parts.Length; p++)
             {
-                eString = eString.Replace("\\" + i.ToString(), chr);
-                i--;
+                int i = eChars.Length;
+                foreach (string chr in eChars)
+                {
+                    parts[p] = parts[p].Replace("\\" + i.ToString(), chr);
+                    i--;
+                }
             }
-            // This undoes the first step of escapeString and must come after the numbered escapes
-            // are resolved.
-            eString = eString.Replace("\\\\", "\\");
+            // This undoes the first step of escapeString.
+            eString = string.Join("\\", parts);
         }
     }
 }

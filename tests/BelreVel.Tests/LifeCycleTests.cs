@@ -96,5 +96,18 @@ namespace BelreVel.Tests
                 File.Delete(bak);
             }
         }
+
+        [Fact]
+        public void AConfigThatCannotBeOpenedIsNotOverwritten()
+        {
+            Gate.Configure(c => c.GateName = "Kept");
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            using (new FileStream(Gate.ConfigPath, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.Throws<DalsanoException>(() => new BelreVelConfig(true));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal("Kept", new BelreVelConfig(false).GateName);
+        }
     }
 }

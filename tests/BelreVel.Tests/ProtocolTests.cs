@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace BelreVel.Tests
@@ -210,6 +213,47 @@ namespace BelreVel.Tests
                     a.Con.putPackages(L(Pkg("x" + i, "data" + i)), null);
                     Assert.Equal("data" + i, DataOf(a.Expect("PUT")));
                 }
+
+                // A datagram read onto text the caller holds extends it.
+                GateConnection b = new GateConnection(new IPEndPoint(IPAddress.Loopback, gate.Port), con => { }, "P", false, "gate-secret");
+                b.setNamespaces(new List<string> { "ns" }, null);
+                string prefix = new string('-', 1000), data = prefix;
+                Assert.True(Gate.WaitFor(() => b.Read(ref data) > 0));
+                Assert.StartsWith(prefix + "PUT ", data);
+                b.disconnect();
+            }
+        }
+
+        [Fact]
+        public void ReadEndsWhenThePeerClosesAndASecondDisconnectDoesNothing()
+        {
+            // Closed before a datagram, in its size header, in its body and before its end bytes.
+            foreach (string sent in new[] { "", "12", "12\0abc", "3\0abc" })
+            {
+                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                GateConnection con = new GateConnection((IPEndPoint)listener.LocalEndpoint, c => { }, true);
+                using (TcpClient peer = listener.AcceptTcpClient())
+                    peer.GetStream().Write(Encoding.ASCII.GetBytes(sent), 0, sent.Length);
+                listener.Stop();
+                Exception error = null;
+                Thread read = new Thread(() =>
+                {
+                    string data = "";
+                    try
+                    {
+                        while (con.Read(ref data) == 0) { }
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                }) { IsBackground = true };
+                read.Start();
+                Assert.True(read.Join(5000), "hangs after " + sent.Length + " bytes");
+                Assert.IsType<DalsanoException>(error);
+                con.disconnect();
+                con.disconnect();
             }
         }
     }

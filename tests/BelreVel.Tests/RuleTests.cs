@@ -19,6 +19,7 @@ namespace BelreVel.Tests
             GatePackage back = GatePackage.deserialize(p.serialize());
             Assert.Equal(new object[] { "ns", "x", 1234L, true, 3, "payload" }, new object[] { back.Namespace, back.Name, back.TimeStamp, back.isOnline, back.Version, ProtocolTests.DataOf(new[] { "", p.serialize() }) });
             Assert.Equal(p.MD5, back.MD5);
+            Assert.Equal(p.serialize(), new GatePackage(p).serialize());
             Assert.Empty(GatePackage.deserialize(p.serialize(false)).Data);
             Assert.Null(GatePackage.deserialize("ns\r\nx\r\nnot a number"));
         }
@@ -26,12 +27,17 @@ namespace BelreVel.Tests
         [Fact]
         public void EscapedStringsComeBackUnchanged()
         {
-            string text = "a;b\\c\r\nd";
-            string escaped = text;
-            GatePackage.escapeString(new[] { "\r\n", ";" }, ref escaped);
-            Assert.Equal("a\\2b\\\\c\\1d", escaped);
-            GatePackage.unescapeString(new[] { "\r\n", ";" }, ref escaped);
-            Assert.Equal(text, escaped);
+            string text = "a;b\\c\r\nd\\1";
+            string[] chars = { "\r\n", ";" };
+            // The same array twice: unescaping leaves it as it was.
+            for (int i = 0; i < 2; i++)
+            {
+                string escaped = text;
+                GatePackage.escapeString(chars, ref escaped);
+                Assert.Equal("a\\2b\\\\c\\1d\\\\1", escaped);
+                GatePackage.unescapeString(chars, ref escaped);
+                Assert.Equal(text, escaped);
+            }
         }
 
         [Fact]

@@ -198,6 +198,7 @@ namespace BelreVel {
 			if( Client == null || !Client.Connected ) return null;
 			NetworkStream Stream;
 			try {
+				if( Client.Client.Poll( 0, SelectMode.SelectRead ) && Client.Available == 0 ) return null;	// Closed by the peer
 				Stream = Client.GetStream();
 			} catch { //catches all, not just Exception
 				return null;
@@ -251,7 +252,6 @@ namespace BelreVel {
 			lock( TransactionLock ) {
 				try {
 					if( !this.GetStream().DataAvailable ) {
-						if( Client.Client.Poll( 0, SelectMode.SelectRead ) && Client.Available == 0 ) throw new DalsanoException( "Closed by the peer." );
 						Flush();				// Auto-flush
 						if( isRemote ) IdleCount++;
 						if( isRemote && IdleCount > IdleCountMax ) {
@@ -283,7 +283,7 @@ namespace BelreVel {
 						if( DgSize == 0 ) {
 							while( true ) {
 								int DSconv = GetStream().Read( dBuff, 0, 1 );
-								if( DSconv == 0 ) throw new DalsanoException( "Closed by the peer." );
+								if( DSconv == 0 ) System.Threading.Thread.Sleep(ReadSleepTime);
 								else if( dBuff[0] == 0 ) break;
 								else DgSizeString += Encoding.ASCII.GetString( dBuff );
 							}
@@ -293,7 +293,6 @@ namespace BelreVel {
 
 						// Read data
 						int NumBytesRead = GetStream().Read( sBuff, 0, (int)Math.Min( (DgSize - maStrm.Length), Client.ReceiveBufferSize ) );
-						if( NumBytesRead == 0 ) throw new DalsanoException( "Closed by the peer." );
 						maStrm.Write( sBuff, 0, NumBytesRead );
 					}
 
@@ -301,7 +300,6 @@ namespace BelreVel {
 					int ZcountB = 2;
 					while( ZcountB > 0 ) {
 						if( !GetStream().DataAvailable ) {
-							if( Client.Client.Poll( 0, SelectMode.SelectRead ) && Client.Available == 0 ) throw new DalsanoException( "Closed by the peer." );
 							System.Threading.Thread.Sleep( ReadSleepTime );
 							continue;
 						}
